@@ -49,9 +49,9 @@ public sealed class Item
 
     public static Item L(IEnumerable<Item> items) => L(items.ToArray());
 
-    public static Item A(string text) => new(SecsFormat.ASCII, [], text, null);
+    public static Item A(string text) => Text(SecsFormat.ASCII, text);
 
-    public static Item J(string text) => new(SecsFormat.JIS8, [], text, null);
+    public static Item J(string text) => Text(SecsFormat.JIS8, text);
 
     public static Item B(params byte[] values) => new(SecsFormat.Binary, values);
 
@@ -84,6 +84,9 @@ public sealed class Item
     public Memory<T> GetMemory<T>() where T : unmanaged =>
         Values as T[] ?? throw new InvalidOperationException($"{Format} 项的值不是 {typeof(T).Name}。");
 
+    /// <summary>ASCII 或 JIS8 文本项。</summary>
+    internal static Item Text(SecsFormat format, string text) => new(format, [], text, null);
+
     /// <summary>数值格式的元素类型。</summary>
     internal static Type ElementType(SecsFormat format) =>
         ElementTypes.TryGetValue(format, out var type) ? type : throw new NotSupportedException($"不支持的 SECS 格式：{format}");
@@ -96,8 +99,7 @@ public sealed class Item
         var body = Format switch
         {
             SecsFormat.List => Array.Empty<byte>(),
-            SecsFormat.ASCII => Encoding.Latin1.GetBytes(GetString()),
-            SecsFormat.JIS8 => Encoding.UTF8.GetBytes(GetString()),
+            SecsFormat.ASCII or SecsFormat.JIS8 => TextEncoding(Format).GetBytes(GetString()),
             _ => new byte[Buffer.ByteLength(Values!)],
         };
         if (Values is not null)
@@ -151,12 +153,9 @@ public sealed class Item
 
         var body = data.Slice(offset, length).ToArray();
         offset += length;
-        switch (format)
+        if (format is SecsFormat.ASCII or SecsFormat.JIS8)
         {
-            case SecsFormat.ASCII:
-                return A(Encoding.Latin1.GetString(body));
-            case SecsFormat.JIS8:
-                return J(Encoding.UTF8.GetString(body));
+            return Text(format, TextEncoding(format).GetString(body));
         }
 
         var size = ElementSize(format);
@@ -165,6 +164,9 @@ public sealed class Item
         Buffer.BlockCopy(body, 0, values, 0, values.Length * size);
         return new Item(format, values);
     }
+
+    /// <summary>ASCII 按 Latin-1 逐字节收发，JIS8 按 UTF-8（见 README）。</summary>
+    private static Encoding TextEncoding(SecsFormat format) => format == SecsFormat.JIS8 ? Encoding.UTF8 : Encoding.Latin1;
 
     private static int ElementSize(SecsFormat format) => Buffer.ByteLength(Array.CreateInstance(ElementType(format), 1));
 

@@ -78,12 +78,9 @@ public static class SmlReader
         }
 
         index++;
-        switch (format)
+        if (format is SecsFormat.ASCII or SecsFormat.JIS8)
         {
-            case SecsFormat.ASCII:
-                return Item.A(string.Concat(values.Select(v => v[1..^1])));
-            case SecsFormat.JIS8:
-                return Item.J(string.Concat(values.Select(v => v[1..^1])));
+            return Item.Text(format, string.Concat(values.Select(v => v[1..^1])));
         }
 
         var array = Array.CreateInstance(Item.ElementType(format), values.Count);
