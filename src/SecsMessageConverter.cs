@@ -237,7 +237,7 @@ public static class SecsMessageConverter
             ? default
             : node is JsonValue jv && jv.TryGetValue<T>(out var direct)
                 ? direct
-                : JsonSerializer.Deserialize<T>(node.ToJsonString())!;
+                : JsonSerializer.Deserialize<T>(node.ToJsonString());
 
     /// <summary>
     /// An array is read element by element as bytes; a non-empty string is Base64-decoded; null or
@@ -246,12 +246,11 @@ public static class SecsMessageConverter
     private static byte[] ReadBytes(JsonNode? value) =>
         value switch
         {
-            JsonArray arr => ReadArray<byte>(arr).ToArray(),
+            JsonArray arr => ReadArray<byte>(arr),
             JsonNode node when !string.IsNullOrEmpty(node.GetValue<string>()) =>
-                Convert.FromBase64String(node.GetValue<string>()!),
+                Convert.FromBase64String(node.GetValue<string>()),
             _ => Array.Empty<byte>(),
         };
-
 
     private static string FormatAlias(SecsFormat format) => format switch
     {
